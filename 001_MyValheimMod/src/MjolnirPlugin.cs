@@ -743,7 +743,7 @@ namespace MyValheimMod
                 UnityEngine.Object.DestroyImmediate(Flight.gameObject);
             }
             MjolnirAttackTempo.Restore();
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             // Released only if PrepareThunder got as far as holding it.
             if (thunderHeld)
             {

@@ -135,7 +135,7 @@ namespace MyValheimMod
         /// Shows a fixed label instead of a toggle and always returns false, whatever value it is
         /// given.
         /// </summary>
-        public static bool TerrainToggle(bool value, string text, GUILayoutOption[] options) { GUILayout.Label(UiText.Text("Terreno protegido: sem deformacao"), options); return false; }
+        public static bool TerrainToggle(bool value, string text, params GUILayoutOption[] options) { GUILayout.Label(UiText.Text("Terreno protegido: sem deformacao"), options); return false; }
 
         public static string HelpText(StormAbility ability)
         {
