@@ -111,7 +111,6 @@ public sealed class Host : IDisposable
         var capsule = root.AddComponent<CapsuleCollider>(); capsule.center = new Vector3(0, 0.9f, 0); capsule.radius = 0.4f; capsule.height = 1.8f;
         var visual = Child(root.transform, "Visual", Vector3.zero);
         visual.gameObject.AddComponent<Animator>();
-        visual.gameObject.AddComponent<CharacterAnimEvent>();
         Child(visual, "Eye", new Vector3(0, 1.6f, 0.1f));
         var bones = new List<Transform>();
         Transform Bone(Transform parent, string name, float x, float y) { var t = Child(parent, name, new Vector3(x, y, 0)); bones.Add(t); return t; }
@@ -129,8 +128,8 @@ public sealed class Host : IDisposable
         body.sharedMesh = new Mesh { name = "body", bindposes = bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray() };
         Child(chest, "Cape", Vector3.zero).gameObject.AddComponent<MagicaCloth2.MagicaCloth>();
         root.AddComponent<ZSyncAnimation>();
-        if (charge.HasValue) { } // set after the component exists
         Player = root.AddComponent<Player>();
+        visual.gameObject.AddComponent<CharacterAnimEvent>();
         Player.m_name = "Viking";
         Player.m_stamina = stamina;
         Player.m_skillLevels[Skills.SkillType.Clubs] = 50f;
@@ -160,6 +159,7 @@ public sealed class Host : IDisposable
         c.m_name = name; c.m_health = hp; c.SetHealth(hp);
         c.m_tamed = kind == "tame";
         c.m_faction = kind == "friend" ? Character.Faction.Players : Character.Faction.ForestMonsters;
+        if (kind == "enemy") go.AddComponent<MonsterAI>();
         Spawned[name] = go;
         return c;
     }
@@ -192,7 +192,8 @@ public sealed class Host : IDisposable
     static float F(string s) => float.Parse(s, Inv);
     static Vector3 V(string[] a, int at) => new Vector3(F(a[at]), F(a[at + 1]), F(a[at + 2]));
 
-    /// <summary>Runs one script line; false on quit.</summary>
+    /// <summary>Runs one script line; false on quit. A GUI action runs its frame and one more, so
+    /// that the screen shows its result.</summary>
     public bool Execute(string line)
     {
         line = line.Trim();
@@ -221,10 +222,10 @@ public sealed class Host : IDisposable
             case "release": Input.Release(Key(a[1])); Wait(0.02f); break;
             case "tap": Input.Press(Key(a[1])); Wait(0.02f); Input.Release(Key(a[1])); Wait(0.02f); break;
             case "wait": Wait(F(a[1])); break;
-            case "click": GUI.Click(rest); Wait(0.02f); break;
-            case "toggle": GUI.SetToggle(rest.Substring(0, rest.LastIndexOf(' ')), a[a.Length - 1] == "on"); Wait(0.02f); break;
-            case "slide": GUI.Slide(rest.Substring(0, rest.LastIndexOf(' ')), F(a[a.Length - 1])); Wait(0.02f); break;
-            case "key": GUI.Key(Key(a[1]), Input.GetKey(KeyCode.LeftShift)); Wait(0.02f); break;
+            case "click": GUI.Click(rest); Wait(0.04f); break;
+            case "toggle": GUI.SetToggle(rest.Substring(0, rest.LastIndexOf(' ')), a[a.Length - 1] == "on"); Wait(0.04f); break;
+            case "slide": GUI.Slide(rest.Substring(0, rest.LastIndexOf(' ')), F(a[a.Length - 1])); Wait(0.04f); break;
+            case "key": GUI.Key(Key(a[1]), Input.GetKey(KeyCode.LeftShift)); Wait(0.04f); break;
             case "screen": foreach (string l in GUI.Screen) output.WriteLine("  " + l); break;
             case "status": Status(); break;
             case "quit": return false;

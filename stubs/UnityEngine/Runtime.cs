@@ -20,7 +20,6 @@ namespace UnityEngine
         public static int frameCount => frames;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         internal static void Advance(float dt) { delta = dt; now += dt; unscaled += dt; frames++; }
-        internal static void Reset() { now = delta = unscaled = 0; frames = 0; inFixed = false; }
     }
 
     public static class Input

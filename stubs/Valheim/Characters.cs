@@ -116,6 +116,26 @@ public class BaseAI : MonoBehaviour
     }
 }
 
+/// <summary>A monster's melee: it strikes the nearest enemy within reach every two seconds.</summary>
+public class MonsterAI : BaseAI
+{
+    public float m_damage = 10f, m_reach = 2f, m_interval = 2f;
+    Character self; float next;
+    void Awake() => self = GetComponent<Character>();
+    void Update()
+    {
+        if (!self || self.IsDead() || Time.time < next) return;
+        Character target = Character.GetAllCharacters().Where(c => c && !c.IsDead() && IsEnemy(self, c) && Vector3.Distance(c.transform.position, transform.position) <= m_reach)
+            .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        if (!target) return;
+        next = Time.time + m_interval;
+        var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - transform.position).normalized, m_blockable = true, m_dodgeable = true };
+        hit.m_damage.m_blunt = m_damage;
+        hit.SetAttacker(self);
+        target.Damage(hit);
+    }
+}
+
 public class ZSyncAnimation : MonoBehaviour
 {
     Animator animator;
@@ -195,7 +215,7 @@ public class Attack
     }
 }
 
-public class Character : MonoBehaviour
+public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
     static readonly List<Character> characters = new List<Character>();
