@@ -75,12 +75,14 @@ public class JobTests
     {
         using (var game = Game.Started())
         {
-            game.Do("enemy Greyling 0 0 8 200", "enemy Neck 1.5 0 8 200", "tame Wolf 0 0 9.5 50", "look 0 -0.1 1", "press LeftShift", "tap G", "release LeftShift");
+            game.Do("enemy Greyling 0 0 8 200", "enemy Neck 1.5 0 8 200", "tame Wolf 1.5 0 7 50", "enemy Hidden 0 0 9.8 200", "piece Fence 0 0 8.9 300", "look 0 -0.1 1", "press LeftShift", "tap G", "release LeftShift");
             Assert.Equal(200f, game.Health("Greyling"));
             string later = game.Do("wait 0.4");
             Assert.Contains("Greyling takes 90 (lightning 90)", later);
             Assert.True(game.Health("Neck") is > 100f and < 200f);
             Assert.Equal(50f, game.Health("Wolf"));
+            Assert.Equal(200f, game.Health("Hidden"));
+            Assert.Equal(300f, game.Health("Fence"));
             Assert.Equal(60f, game.Meter, 1);
             Assert.Contains("Relâmpago: recarga", game.Do("press LeftShift", "tap G", "release LeftShift"));
             Assert.Contains("Mire em um alvo", game.Do("wait 8", "look 0 1 0", "press LeftShift", "tap G", "release LeftShift"));
@@ -274,8 +276,8 @@ public class JobTests
         string output = game.Do("enemy Greyling 0 0 8 200", "wait 0.1", "tap G", "wait 0.5");
         Transform visual = game.Host.Player.GetComponentsInChildren<Transform>().First(t => t.name == "MjolnirVisual");
         Assert.Equal(1.2f, visual.localScale.x, 3);
-        Assert.NotEmpty(visual.GetComponentsInChildren<LineRenderer>(true).Where(l => l.name == "Mjolnir_ElectricArc"));
-        Assert.NotEmpty(visual.GetComponentsInChildren<MeshRenderer>(true).Where(l => l.name == "Mjolnir_RuneGlow"));
+        Assert.Contains(visual.GetComponentsInChildren<LineRenderer>(true), l => l.name == "Mjolnir_ElectricArc");
+        Assert.Contains(visual.GetComponentsInChildren<MeshRenderer>(true), l => l.name == "Mjolnir_RuneGlow");
         Assert.NotNull(game.Host.Plugin.Flight.GetComponent<StormTrail>());
         output += game.Do("wait 0.3");
         Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<StormVfx>());
