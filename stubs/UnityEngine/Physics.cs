@@ -35,7 +35,6 @@ namespace UnityEngine
         public bool isTrigger;
         [NonSerialized] bool enabledFlag = true;
         public bool enabled { get => enabledFlag; set => enabledFlag = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>Signed distance from p to the collider's surface in world space.</summary>
         internal abstract float Distance(Vector3 p);
         public abstract Vector3 ClosestPoint(Vector3 p);
@@ -103,7 +102,6 @@ namespace UnityEngine
     {
         public Vector3 linearVelocity;
         public bool useGravity = true, isKinematic;
-        public float mass = 1f;
         public CollisionDetectionMode collisionDetectionMode;
         [NonSerialized] internal bool grounded;
         public Vector3 position { get => transform.position; set => transform.position = value; }

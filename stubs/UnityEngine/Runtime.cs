@@ -59,7 +59,6 @@ namespace UnityEngine
             "smoke", "viewblock", "pathblock", "blocker", "WaterVolume", "skybox", "Hidden", "ui_flora"
         };
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
         public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 

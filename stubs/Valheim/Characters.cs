@@ -223,7 +223,7 @@ public class Character : MonoBehaviour, IDestructible
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_tamed;
     public float m_health = 100f;
-    public float m_walkSpeed = 2f, m_speed = 4f, m_runSpeed = 7f, m_jumpForce = 8f;
+    public float m_speed = 4f, m_runSpeed = 7f, m_jumpForce = 8f;
     protected float health = -1f;
     protected Rigidbody m_body;
     protected Vector3 m_currentVel, m_rootMotion, m_moveDir;
@@ -255,7 +255,6 @@ public class Character : MonoBehaviour, IDestructible
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;
     public float GetHealth() => health;
-    public float GetMaxHealth() => m_health;
     public void SetHealth(float value) => health = value;
     public bool IsDead() => health <= 0f;
     public virtual bool IsTeleporting() => false;
