@@ -259,6 +259,29 @@ public class JobTests
     }
 
     [Fact]
+    public void Language_English_falls_back_to_Portuguese_when_the_translation_file_is_broken()
+    {
+        string path = Path.Combine(Path.GetDirectoryName(typeof(MjolnirPlugin).Assembly.Location), "Translations", "English.json");
+        string good = File.ReadAllText(path);
+        try
+        {
+            File.WriteAllText(path, "{\"entries\": [{\"original\": \"ARREMESSO\", \"translation\": \"\"}, {\"original\": \"Vigor\", \"translation\": \"A\"}, {\"original\": \"Vigor\", \"translation\": \"Stamina\"}]}");
+            using (var game = Game.Started(before: "config General.Language English"))
+            {
+                string screen = game.Do("tap F9", "screen");
+                Assert.Contains("ARREMESSO", screen);
+                Assert.Contains("Stamina: 15.0", screen);
+            }
+            File.WriteAllText(path, "{\"other\": 1}");
+            using var broken = new Game();
+            string output = broken.Do("config General.Language English", "boot", "player 0 0 0", "tap F9", "screen");
+            Assert.Contains("[Warning] [Mjolnir] English.json: Missing entries array", output);
+            Assert.Contains("Criado por Tallaza", output);
+        }
+        finally { File.WriteAllText(path, good); }
+    }
+
+    [Fact]
     public void Forge_guide_follows_the_weapon_quality()
     {
         using var game = Game.Started("player 0 0 0 quality=3");
