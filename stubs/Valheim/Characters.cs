@@ -77,6 +77,13 @@ static class Stable
 {
     /// <summary>A string hash that is the same on every run (FNV-1a).</summary>
     internal static int Hash(string text) { unchecked { uint h = 2166136261; foreach (char c in text ?? "") h = (h ^ c) * 16777619; return (int)h; } }
+
+    /// <summary>The printed line for damage taken by a character, piece or rock.</summary>
+    internal static void ReportDamage(string name, HitData hit, float health)
+    {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        Debug.Log("[Damage] " + name + " takes " + hit.GetTotalDamage().ToString("0.##", inv) + " (" + hit.m_damage + ") -> health " + health.ToString("0.##", inv));
+    }
 }
 
 public class SEMan
@@ -351,7 +358,7 @@ public class Character : MonoBehaviour, IDestructible
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
         health -= total;
-        Debug.Log("[Damage] " + m_name + " takes " + total.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " (" + hit.m_damage + ") -> health " + Math.Max(0f, health).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+        Stable.ReportDamage(m_name, hit, Math.Max(0f, health));
         if (health <= 0f) { health = 0f; Debug.Log("[Death] " + m_name + " died"); }
     }
 }

@@ -68,7 +68,7 @@ public class Destructible : MonoBehaviour, IDestructible
         if (!this || m_health <= 0f) return;
         float total = hit.GetTotalDamage();
         m_health = Math.Max(0f, m_health - total);
-        Debug.Log("[Damage] " + name + " takes " + total.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " (" + hit.m_damage + ") -> health " + m_health.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+        Stable.ReportDamage(name, hit, m_health);
         if (m_health <= 0f) { Debug.Log("[Destroyed] " + name); Destroy(gameObject); }
     }
 }
