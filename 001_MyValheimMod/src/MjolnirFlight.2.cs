@@ -148,9 +148,12 @@ public sealed class MjolnirFlight : MonoBehaviour
                 // The first other hit always ends the outbound leg, even when no damage is dealt:
                 // a non-enemy character or a protected building.
                 transform.position += direction * Mathf.Max(0f, hit.distance);
+                // A hit already overlapping at the start has distance 0 and the zero point, so the
+                // hammer's own position stands in for it.
+                Vector3 point = hit.distance > 0f ? hit.point : transform.position;
                 HitData damageRequest = new HitData
                 {
-                    m_damage = damage, m_point = hit.point, m_dir = direction, m_pushForce = 45f,
+                    m_damage = damage, m_point = point, m_dir = direction, m_pushForce = 45f,
                     m_blockable = true, m_dodgeable = true, m_ranged = true,
                     m_skill = weapon.m_shared.m_skillType, m_hitCollider = hit.collider,
                     m_itemLevel = (short)weapon.m_quality, m_toolTier = (short)weapon.m_shared.m_toolTier
@@ -167,8 +170,8 @@ public sealed class MjolnirFlight : MonoBehaviour
                 }
                 // The next Tick takes the return branch.
                 cycle.TurnBack();
-                if (plugin.LightningEnabled.Value) { MjolnirLightning.Impact(hit.point); }
-                plugin.ThunderImpact(hit.point, 1f);
+                if (plugin.LightningEnabled.Value) { MjolnirLightning.Impact(point); }
+                plugin.ThunderImpact(point, 1f);
                 return;
             }
         // No hit, so the full step is taken. Travel flips to returning once the range is reached.

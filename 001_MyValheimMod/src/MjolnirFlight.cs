@@ -219,12 +219,13 @@ public sealed class MjolnirFlight : MonoBehaviour
             }
 
             // Snaps to the contact point. A hit already overlapping at the start reports distance
-            // 0, so the hammer stays put.
+            // 0 and the zero point, so the hammer stays put and its own position is the point.
             transform.position += direction * Mathf.Max(0f, hit.distance);
+            Vector3 point = hit.distance > 0f ? hit.point : transform.position;
             HitData throwHit = new()
             {
                 m_damage = damage,
-                m_point = hit.point,
+                m_point = point,
                 m_dir = direction,
                 m_pushForce = 45f,
                 m_blockable = true,
@@ -261,10 +262,10 @@ public sealed class MjolnirFlight : MonoBehaviour
             cycle.TurnBack();
             if (plugin.LightningEnabled.Value)
             {
-                MjolnirLightning.Impact(hit.point);
+                MjolnirLightning.Impact(point);
             }
 
-            plugin.ThunderImpact(hit.point, 1f);
+            plugin.ThunderImpact(point, 1f);
             return;
         }
 

@@ -137,7 +137,8 @@ namespace UnityEngine
             hit = default; float t = 0f;
             if (c.Distance(origin) - radius <= 0f)
             {
-                hit = new RaycastHit { collider = c, distance = 0f, point = c.ClosestPoint(origin), normal = -dir };
+                // As in Unity, a sphere that overlaps at the start reports distance 0 and the zero point.
+                hit = new RaycastHit { collider = c, distance = 0f, point = radius > 0 ? Vector3.zero : origin, normal = -dir };
                 return true;
             }
             for (int i = 0; i < 256 && t <= max; i++)
