@@ -27,6 +27,7 @@ namespace MyValheimMod
         private readonly List<Arc> arcs = new List<Arc>();
         private System.Random random;
         private Light flash;
+        private float flashValue;
         private bool ownsLight;
         private float born;
         private float next;
@@ -394,6 +395,7 @@ namespace MyValheimMod
             flash.type = LightType.Point;
             flash.color = new Color(0.55f, 0.8f, 1f);
             flash.range = range;
+            flashValue = value;
             flash.intensity = value * Power * gain;
             flash.shadows = LightShadows.None;
             ownsLight = true;
@@ -507,8 +509,8 @@ namespace MyValheimMod
             float age = Time.time - born;
             if (flash)
             {
-                // Each frame the flash falls linearly from 2·Power·gain to zero at 0.14 s.
-                flash.intensity = Mathf.Max(0f, 2f * Power * gain * (1f - age / 0.14f));
+                // Each frame the flash falls linearly from its value·Power·gain to zero at 0.14 s.
+                flash.intensity = Mathf.Max(0f, flashValue * Power * gain * (1f - age / 0.14f));
             }
             if (Time.time < next)
             {
