@@ -752,6 +752,8 @@ namespace MyValheimMod
             }
             LandingDust.Release();
             MjolnirLightning.ReleaseMaterial();
+            // The loaded model stays; the bundle is released so a reload can load it again.
+            if (bundle) bundle.Unload(false);
             // Cleared only if Active still points at this instance.
             if (Active == this)
             {

@@ -70,12 +70,18 @@ namespace UnityEngine
     /// <summary>The placeholder bundle: a text file of asset names, one a line.</summary>
     public sealed class AssetBundle : Object
     {
+        static readonly HashSet<string> Loaded = new HashSet<string>();
         string[] assets;
+        string file;
+        /// <summary>As in Unity, a file already loaded and not unloaded gives null and an error.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
             if (!File.Exists(path)) return null;
-            return new AssetBundle { name = Path.GetFileName(path), assets = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray() };
+            string file = Path.GetFullPath(path);
+            if (!Loaded.Add(file)) { Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded."); return null; }
+            return new AssetBundle { name = Path.GetFileName(path), file = file, assets = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray() };
         }
+        public void Unload(bool unloadAllLoadedObjects) => Loaded.Remove(file);
         /// <summary>A blank model of that name (a child with a MeshRenderer), null for a name it lacks.</summary>
         public T LoadAsset<T>(string name) where T : Object
         {
