@@ -5,7 +5,7 @@ namespace MyValheimMod
     /// <summary>
     /// Applies a percentage bonus and remembers the value it wrote.
     /// </summary>
-    public sealed class TempoFactor
+    file sealed class TempoFactor
     {
         private float baseline, written;
         private bool applied;

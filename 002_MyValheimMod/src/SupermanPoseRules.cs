@@ -4,7 +4,7 @@
  */
 namespace MyValheimMod
 {
-    public static class SupermanPoseRules
+    file static class SupermanPoseRules
     {
         public static float Target(float forwardSpeed,bool forward,bool ascending,bool casting)
         {

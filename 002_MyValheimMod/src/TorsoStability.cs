@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 namespace MyValheimMod
 {
-    public static class TorsoStability
+    file static class TorsoStability
     {
         private sealed class Rig
         {
