@@ -339,7 +339,7 @@ public sealed class ThrowCycle
 /// <summary>Dois ossos com soma preservada por mais que a distancia entre eca e alvo.</summary>
 public static class TwoBoneReach
 {
-    public static (float upper, float lower, float distance) Compute(
+    public static (float along, float height, float distance) Compute(
         float upper, float lower, float requested)
     {
         if (upper <= 0.001f || lower <= 0.001f || float.IsNaN(upper) || float.IsNaN(lower) ||
@@ -351,9 +351,9 @@ public static class TwoBoneReach
         float distance = Math.Max(Math.Abs(upper - lower) + 0.0001f, Math.Min(upper + lower - 0.0001f, requested));
         // Law of cosines: distance along the root-to-target line to the joint, then its
         // perpendicular offset. With u=0.3, l=0.25, d=0.5 this gives 0.2775 and about 0.114.
-        float ratio = (upper * upper + distance * distance - lower * lower) / (2f * distance);
-        float height = (float)Math.Sqrt(Math.Max(0f, upper * upper - ratio * ratio));
-        return (ratio, height, distance);
+        float along = (upper * upper + distance * distance - lower * lower) / (2f * distance);
+        float height = (float)Math.Sqrt(Math.Max(0f, upper * upper - along * along));
+        return (along, height, distance);
     }
 }
 

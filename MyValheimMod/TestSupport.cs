@@ -120,7 +120,7 @@ public sealed class ThrowRequest
 /// Unreachable targets make the leg straight.
 public static class TwoBoneReach
 {
-    public static (float Upper, float Lower, float Distance) Compute(float upper, float lower, float requested)
+    public static (float Along, float Height, float Distance) Compute(float upper, float lower, float requested)
     {
         if (upper <= 0.001f || lower <= 0.001f || float.IsNaN(upper) || float.IsNaN(lower) || float.IsInfinity(upper) || float.IsInfinity(lower) || float.IsNaN(requested) || float.IsInfinity(requested))
         {

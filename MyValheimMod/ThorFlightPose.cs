@@ -58,7 +58,7 @@ namespace MyValheimMod
         private readonly List<Bone> bones = new List<Bone>();
         private Player owner;
         private Animator animator;
-        private Bone visual, ru, rf, rh, lu, lf, lh, rl, rk, ra, ll, lk, la;
+        private Bone visual, rightUpperArm, rightLowerArm, rightHand, leftUpperArm, leftLowerArm, leftHand, rightUpperLeg, rightLowerLeg, rightFoot, leftUpperLeg, leftLowerLeg, leftFoot;
         private bool paused;
         private float resumeSpeed = 1, weight, lightningSince = -10f;
         private readonly List<GestureWrite> gestureWrites = new List<GestureWrite>();
@@ -132,18 +132,18 @@ namespace MyValheimMod
             visualPosition = visualRoot.localPosition;
             // Only the yaw is kept, giving an upright neutral facing.
             neutralVisual = Quaternion.Euler(0f, visualRoot.localEulerAngles.y, 0f);
-            ru = Find(HumanBodyBones.RightUpperArm, "rightarm", "rightupperarm", "rupperarm", "upperarmr");
-            rf = Find(HumanBodyBones.RightLowerArm, "rightforearm", "rightlowerarm", "rforearm", "lowerarmr");
-            rh = Find(HumanBodyBones.RightHand, "righthand", "rhand", "handr");
-            lu = Find(HumanBodyBones.LeftUpperArm, "leftarm", "leftupperarm", "lupperarm", "upperarml");
-            lf = Find(HumanBodyBones.LeftLowerArm, "leftforearm", "leftlowerarm", "lforearm", "lowerarml");
-            lh = Find(HumanBodyBones.LeftHand, "lefthand", "lhand", "handl");
-            rl = Find(HumanBodyBones.RightUpperLeg, "rightupleg", "rightthigh", "rthigh", "thighr");
-            rk = Find(HumanBodyBones.RightLowerLeg, "rightleg", "rightcalf", "rcalf", "calfr");
-            ra = Find(HumanBodyBones.RightFoot, "rightfoot", "rfoot", "footr");
-            ll = Find(HumanBodyBones.LeftUpperLeg, "leftupleg", "leftthigh", "lthigh", "thighl");
-            lk = Find(HumanBodyBones.LeftLowerLeg, "leftleg", "leftcalf", "lcalf", "calfl");
-            la = Find(HumanBodyBones.LeftFoot, "leftfoot", "lfoot", "footl");
+            rightUpperArm = Find(HumanBodyBones.RightUpperArm, "rightarm", "rightupperarm", "rupperarm", "upperarmr");
+            rightLowerArm = Find(HumanBodyBones.RightLowerArm, "rightforearm", "rightlowerarm", "rforearm", "lowerarmr");
+            rightHand = Find(HumanBodyBones.RightHand, "righthand", "rhand", "handr");
+            leftUpperArm = Find(HumanBodyBones.LeftUpperArm, "leftarm", "leftupperarm", "lupperarm", "upperarml");
+            leftLowerArm = Find(HumanBodyBones.LeftLowerArm, "leftforearm", "leftlowerarm", "lforearm", "lowerarml");
+            leftHand = Find(HumanBodyBones.LeftHand, "lefthand", "lhand", "handl");
+            rightUpperLeg = Find(HumanBodyBones.RightUpperLeg, "rightupleg", "rightthigh", "rthigh", "thighr");
+            rightLowerLeg = Find(HumanBodyBones.RightLowerLeg, "rightleg", "rightcalf", "rcalf", "calfr");
+            rightFoot = Find(HumanBodyBones.RightFoot, "rightfoot", "rfoot", "footr");
+            leftUpperLeg = Find(HumanBodyBones.LeftUpperLeg, "leftupleg", "leftthigh", "lthigh", "thighl");
+            leftLowerLeg = Find(HumanBodyBones.LeftLowerLeg, "leftleg", "leftcalf", "lcalf", "calfl");
+            leftFoot = Find(HumanBodyBones.LeftFoot, "leftfoot", "lfoot", "footl");
             // These bones are tracked but not solved, so they are reset to their base each frame
             // along with the limbs.
             Find(HumanBodyBones.Hips, "hips", "pelvis");
@@ -158,7 +158,7 @@ namespace MyValheimMod
             // solver touches any bone.
             try { CaptureBindPose(); } catch (System.Exception e) { Debug.LogWarning("[Mjolnir] Leitura da pose neutra: " + e.Message); }
             cloth = owner.GetComponentsInChildren<Cloth>(true);
-            Debug.Log("[Mjolnir] Pose Thor: braco direito=" + (ru != null && rf != null && rh != null) + ", pernas=" + (rl != null && rk != null && ra != null && ll != null && lk != null && la != null));
+            Debug.Log("[Mjolnir] Pose Thor: braco direito=" + (rightUpperArm != null && rightLowerArm != null && rightHand != null) + ", pernas=" + (rightUpperLeg != null && rightLowerLeg != null && rightFoot != null && leftUpperLeg != null && leftLowerLeg != null && leftFoot != null));
         }
 
         // Derives each tracked bone's rest local rotation from the mesh bind
@@ -167,31 +167,31 @@ namespace MyValheimMod
         {
             // Meshes with the most bones go first; a bone keeps the first rest
             // rotation found for it.
-            var smrs = owner.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            var skins = owner.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             // Sorted by bone count, most first, so the fullest skeleton supplies each rest
             // rotation.
-            System.Array.Sort(smrs, (a, b) => b.bones.Length.CompareTo(a.bones.Length));
-            foreach (var smr in smrs)
+            System.Array.Sort(skins, (a, b) => b.bones.Length.CompareTo(a.bones.Length));
+            foreach (var skin in skins)
             {
-                if (!smr.sharedMesh) continue;
-                var tr = smr.bones;
-                var bp = smr.sharedMesh.bindposes;
+                if (!skin.sharedMesh) continue;
+                var skinBones = skin.bones;
+                var bindPoses = skin.sharedMesh.bindposes;
                 // A mesh whose bone and bind-pose counts differ cannot be paired index by index.
-                if (tr.Length != bp.Length) continue;
-                var anim = new Dictionary<Transform, Matrix4x4>();
-                for (int i = 0; i < tr.Length; i++)
-                    if (tr[i]) anim[tr[i]] = smr.transform.localToWorldMatrix * bp[i].inverse;
+                if (skinBones.Length != bindPoses.Length) continue;
+                var bindWorld = new Dictionary<Transform, Matrix4x4>();
+                for (int i = 0; i < skinBones.Length; i++)
+                    if (skinBones[i]) bindWorld[skinBones[i]] = skin.transform.localToWorldMatrix * bindPoses[i].inverse;
                 foreach (var bn in bones)
                 {
                     // The visual root's base is neutralVisual, not a bind pose.
                     if (bn == visual || !bn.T) continue;
                     if (restPose.ContainsKey(bn.T)) continue;
-                    if (!anim.TryGetValue(bn.T, out Matrix4x4 wThis)) continue;
-                    Matrix4x4 pAnim = bn.T.parent ? bn.T.parent.localToWorldMatrix : Matrix4x4.identity;
+                    if (!bindWorld.TryGetValue(bn.T, out Matrix4x4 world)) continue;
+                    Matrix4x4 parentWorld = bn.T.parent ? bn.T.parent.localToWorldMatrix : Matrix4x4.identity;
                     // The parent's bind matrix is used when this mesh has it. Otherwise the
                     // parent's current world matrix is used.
-                    if (bn.T.parent && anim.TryGetValue(bn.T.parent, out Matrix4x4 pa)) pAnim = pa;
-                    restPose[bn.T] = (pAnim.inverse * wThis).rotation;
+                    if (bn.T.parent && bindWorld.TryGetValue(bn.T.parent, out Matrix4x4 parentBind)) parentWorld = parentBind;
+                    restPose[bn.T] = (parentWorld.inverse * world).rotation;
                 }
             }
             Debug.Log("[Mjolnir] Pose neutra: " + restPose.Count + " ossos obtidos das malhas.");
@@ -313,7 +313,7 @@ namespace MyValheimMod
             // velocity.
             Vector3 direction = velocity.sqrMagnitude > 4f ? velocity.normalized : owner.transform.forward;
             // Reaches 1 at 8 units/s.
-            float curvature = Mathf.Clamp01(velocity.magnitude / 8f);
+            float speedWeight = Mathf.Clamp01(velocity.magnitude / 8f);
             Vector3 local = owner.transform.InverseTransformDirection(direction);
             bool ascending = flying && LaunchFlight.PoseKey(KeyCode.Space) &&
                              !LaunchFlight.PoseKey(KeyCode.LeftControl) && !LaunchFlight.PoseKey(KeyCode.RightControl) &&
@@ -327,13 +327,13 @@ namespace MyValheimMod
             {
                 // Forward speed sets the banking while gliding; holding ascent blends it toward
                 // 0.8.
-                float banking = Mathf.Lerp(Mathf.Clamp01(local.z) * curvature, 0.8f, ascentWeight);
+                float banking = Mathf.Lerp(Mathf.Clamp01(local.z) * speedWeight, 0.8f, ascentWeight);
                 Vector3 side = owner.transform.right;
                 Vector3 forward = visual.T.forward;
                 Vector3 glideCrown = Vector3.Slerp(Vector3.up, visual.T.up, banking).normalized;
-                if (ru != null && rf != null && rh != null)
+                if (rightUpperArm != null && rightLowerArm != null && rightHand != null)
                 {
-                    float reach = Vector3.Distance(ru.T.position, rf.T.position) + Vector3.Distance(rf.T.position, rh.T.position);
+                    float reach = Vector3.Distance(rightUpperArm.T.position, rightLowerArm.T.position) + Vector3.Distance(rightLowerArm.T.position, rightHand.T.position);
                     // Hand target at about 0.52 of arm length, mostly forward (sqrt(0.46² + 0.23²
                     // + 0.04²) ≈ 0.516).
                     Vector3 glide = forward * 0.46f + side * 0.23f + up * 0.04f;
@@ -341,23 +341,22 @@ namespace MyValheimMod
                     bool catching = Time.time < catchUntil;
                     catchBlend = Mathf.MoveTowards(catchBlend, catching ? 1f : 0f, Time.deltaTime * 6f);
                     // The last catch direction is kept once mod.Flight is gone.
-                    if (mod.Flight) catchDirection = (mod.Flight.transform.position - ru.T.position).normalized;
-                    float active = catchBlend;
+                    if (mod.Flight) catchDirection = (mod.Flight.transform.position - rightUpperArm.T.position).normalized;
                     // A squared magnitude above 0.5 rules out the zero vector left before any
                     // catch.
-                    if (active > 0f && catchDirection.sqrMagnitude > 0.5f)
+                    if (catchBlend > 0f && catchDirection.sqrMagnitude > 0.5f)
                     {
                         Vector3 extended = catchDirection * 0.87f;
-                        glide = Vector3.Lerp(glide, extended, active);
-                        ascent = Vector3.Lerp(ascent, extended, active);
+                        glide = Vector3.Lerp(glide, extended, catchBlend);
+                        ascent = Vector3.Lerp(ascent, extended, catchBlend);
                     }
-                    Vector3 target = ru.T.position + Vector3.Lerp(glide, ascent, banking) * reach;
-                    Solve(ru, rf, rh, target, side * 0.65f - up * 0.8f, weight);
+                    Vector3 target = rightUpperArm.T.position + Vector3.Lerp(glide, ascent, banking) * reach;
+                    Solve(rightUpperArm, rightLowerArm, rightHand, target, side * 0.65f - up * 0.8f, weight);
                 }
-                if (lu != null && lf != null && lh != null)
+                if (leftUpperArm != null && leftLowerArm != null && leftHand != null)
                 {
-                    float reach = Vector3.Distance(lu.T.position, lf.T.position) + Vector3.Distance(lf.T.position, lh.T.position);
-                    Solve(lu, lf, lh, lu.T.position + (-up * 0.84f - side * 0.12f + forward * 0.12f) * reach, -side * 0.3f - forward * 0.3f, weight);
+                    float reach = Vector3.Distance(leftUpperArm.T.position, leftLowerArm.T.position) + Vector3.Distance(leftLowerArm.T.position, leftHand.T.position);
+                    Solve(leftUpperArm, leftLowerArm, leftHand, leftUpperArm.T.position + (-up * 0.84f - side * 0.12f + forward * 0.12f) * reach, -side * 0.3f - forward * 0.3f, weight);
                 }
 
                 if (!hammer)
@@ -375,8 +374,8 @@ namespace MyValheimMod
                 }
             }
             // Different extension and offset keep the legs from being mirror images.
-            PoseLeg(rl, rk, ra, up, visual.T.forward, 0.91f, 0.06f, weight);
-            PoseLeg(ll, lk, la, up, visual.T.forward, 0.85f, -0.08f, weight);
+            PoseLeg(rightUpperLeg, rightLowerLeg, rightFoot, up, visual.T.forward, 0.91f, 0.06f, weight);
+            PoseLeg(leftUpperLeg, leftLowerLeg, leftFoot, up, visual.T.forward, 0.85f, -0.08f, weight);
             TorsoStability.Superman(owner.transform, weight, lightningSince, action, catchBlend);
             ApplyLightningGesture();
 
@@ -388,13 +387,13 @@ namespace MyValheimMod
         private void ApplyLightningGesture()
         {
             float g = LightningCastTiming.GestureWeight(Time.time - lightningSince);
-            if (g <= 0f || ru == null || rf == null || rh == null) return;
+            if (g <= 0f || rightUpperArm == null || rightLowerArm == null || rightHand == null) return;
             // Before must be recorded before Solve changes these transforms.
-            RememberGesture(ru.T); RememberGesture(rf.T); RememberGesture(rh.T);
-            float reach = Vector3.Distance(ru.T.position, rf.T.position) + Vector3.Distance(rf.T.position, rh.T.position);
+            RememberGesture(rightUpperArm.T); RememberGesture(rightLowerArm.T); RememberGesture(rightHand.T);
+            float reach = Vector3.Distance(rightUpperArm.T.position, rightLowerArm.T.position) + Vector3.Distance(rightLowerArm.T.position, rightHand.T.position);
             Vector3 target = (Vector3.up + owner.transform.forward * 0.12f).normalized;
             // At 0.95 of the reach the raised arm stops just short of full extension.
-            Solve(ru, rf, rh, ru.T.position + target * reach * 0.95f, owner.transform.right * 0.7f - owner.transform.forward * 0.3f, g);
+            Solve(rightUpperArm, rightLowerArm, rightHand, rightUpperArm.T.position + target * reach * 0.95f, owner.transform.right * 0.7f - owner.transform.forward * 0.3f, g);
             if (!hammer)
             {
                 foreach (var t in owner.GetComponentsInChildren<Transform>())
@@ -436,7 +435,7 @@ namespace MyValheimMod
             // on an unrelated transform is skipped.
             if (lengthA < .08f || lengthB < .08f || lengthA > .8f || lengthB > .8f || upper.T == lower.T || lower.T == end.T || !lower.T.IsChildOf(upper.T) || !end.T.IsChildOf(lower.T)) return;
             Vector3 toTarget = target - upper.T.position;
-            var (rotateUpper, rotateLower, reach) = TwoBoneReach.Compute(lengthA, lengthB, toTarget.magnitude);
+            var (along, height, reach) = TwoBoneReach.Compute(lengthA, lengthB, toTarget.magnitude);
             Vector3 direction = toTarget.normalized;
             // Zero when the target sits on the upper joint.
             if (direction.sqrMagnitude < .5f) return;
@@ -444,9 +443,9 @@ namespace MyValheimMod
             // Fallback when the hint is parallel to the reach direction.
             if (bend.sqrMagnitude < .5f) bend = Vector3.Cross(direction, Vector3.right).normalized;
             target = upper.T.position + direction * reach;
-            // The middle joint is placed along the reach direction by rotateUpper and toward the
-            // bend by rotateLower.
-            Vector3 elbow = direction * rotateUpper + bend * rotateLower;
+            // The middle joint is placed along the reach direction by along and toward the bend
+            // by height.
+            Vector3 elbow = direction * along + bend * height;
 
             Quaternion upperPose = Quaternion.FromToRotation(lower.T.position - upper.T.position, elbow) * upper.T.rotation;
             upper.T.rotation = Quaternion.Slerp(upper.T.rotation, upperPose, blend);
