@@ -20,7 +20,7 @@ namespace MyValheimMod
             if (float.IsNaN(secondsPerUnit) || float.IsInfinity(secondsPerUnit)) secondsPerUnit = 8f;
             secondsPerUnit = Math.Max(3f, Math.Min(30f, secondsPerUnit));
             Elapsed += dt;
-            int units = Math.Min(available, (int)Math.Min(available, Math.Floor(Elapsed / secondsPerUnit)));
+            int units = (int)Math.Min(available, Math.Floor(Elapsed / secondsPerUnit));
             // Remainder carries over; e.g. 20 s at 8 s per unit grants 2 and keeps 4 s.
             Elapsed -= units * secondsPerUnit;
             // Granting every available unit discards the remainder.

@@ -26,7 +26,7 @@ public static class ImpactBalance
     private static void Init(MjolnirPlugin m)
     {
         // Binds again only when a different plugin instance is passed.
-        if ((UnityEngine.Object)configured == (UnityEngine.Object)m) return; configured = m;
+        if (configured == m) return; configured = m;
         multiplier = m.Config.Bind("HammerFlight", "ImpactWeaponMultiplier", 1.8f, "Collision damage scales with the hammer damage and actual flight speed. Default: 1.8x at 32 m/s; maximum total damage is 360.");
         structure = m.Config.Bind("HammerFlight", "ImpactStructureMultiplier", 0.5f, "Damage multiplier against structures and resources. Player-building protection remains active.");
     }

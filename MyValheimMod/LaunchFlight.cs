@@ -92,7 +92,7 @@ namespace MyValheimMod {
    var m=f.mod; var r=p.GetComponent<Rigidbody>(); if(!r)return;
    f.Start(p);
    if(!f.Active)return;
-   if(!m.InfiniteOvercharge.Value){var cost=Mathf.Clamp(LaunchFlight.cost.Value,1,80);m.Storm.Meter.SpendPercent(cost);}m.Storm.Persist();
+   if(!m.InfiniteOvercharge.Value)m.Storm.Meter.SpendPercent(Mathf.Clamp(cost.Value,1,80));m.Storm.Persist();
    heading=Aim(p);launchAt=Time.time;var c=p.GetComponent<LaunchCrouch>();if(c)c.BeginDeparture();
    // Takeoff starts from rest, and Move then accelerates toward the target.
    r.linearVelocity=Vector3.zero;
@@ -144,7 +144,7 @@ namespace MyValheimMod {
   /// <summary>
   /// Drawing writes the slider value back, so an out-of-range setting is saved clamped.
   /// </summary>
-  static void Slider(string label,ConfigEntry<float> e,float a,float b){GUILayout.Label(label+UiText.Text(": ")+e.Value.ToString(UiText.Text("0.#")));e.Value=GUILayout.HorizontalSlider(Mathf.Clamp(e.Value,a,b),a,b);}
+  static void Slider(string label,ConfigEntry<float> e,float min,float max){GUILayout.Label(label+UiText.Text(": ")+e.Value.ToString(UiText.Text("0.#")));e.Value=GUILayout.HorizontalSlider(Mathf.Clamp(e.Value,min,max),min,max);}
   /// <summary>
   /// Must match the defaults given to Bind in Init.
   /// </summary>

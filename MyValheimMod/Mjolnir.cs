@@ -232,8 +232,8 @@ namespace MyValheimMod
             ConfigEntry<int> revision=m.Config.Bind("Hotkeys","Revision",0,"Migrates previous default flight shortcuts to Shift+F once.");
             if(revision.Value<1)
             {
-                KeyboardShortcut old=keys[0].Value;int om=Flags(old);
-                if(KeyRules.LegacyFlight(old.MainKey==KeyCode.Space,old.MainKey==KeyCode.H,om))
+                KeyboardShortcut old=keys[0].Value;
+                if(KeyRules.LegacyFlight(old.MainKey==KeyCode.Space,old.MainKey==KeyCode.H,Flags(old)))
                     keys[0].Value=new KeyboardShortcut(KeyCode.F,KeyCode.LeftShift);
                 revision.Value=1;m.Config.Save();
             }
@@ -300,7 +300,7 @@ namespace MyValheimMod
         /// <summary>
         /// Alpha0 to Alpha9 are 48 to 57, so Alpha5 is shown as "5".
         /// </summary>
-        static string Main(KeyCode k){if(k==KeyCode.Space)return UiText.Text("ESP");if(k>=KeyCode.Alpha0&&k<=KeyCode.Alpha9)return ((int)k-48).ToString();return k.ToString().ToUpperInvariant();}
+        static string Main(KeyCode k){if(k==KeyCode.Space)return UiText.Text("ESP");if(k>=KeyCode.Alpha0&&k<=KeyCode.Alpha9)return (k-KeyCode.Alpha0).ToString();return k.ToString().ToUpperInvariant();}
         static string Format(KeyboardShortcut shortcut){int f=Flags(shortcut);return (((f&1)!=0)?UiText.Text("SHIFT+"):UiText.Text(""))+(((f&2)!=0)?UiText.Text("CTRL+"):UiText.Text(""))+(((f&4)!=0)?UiText.Text("ALT+"):UiText.Text(""))+Main(shortcut.MainKey);}            
         static string Label(int i){Init();return keys[i]==null?"":Format(keys[i].Value);}            
         public static string FlightLabel{get{return Label(0);}}

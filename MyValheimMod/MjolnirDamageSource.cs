@@ -118,7 +118,7 @@ namespace MyValheimMod
                 bool same = ReferenceEquals(s.Original, hit) ||
                     (s.Skill == hit.m_skill && s.Ranged == hit.m_ranged && (s.Point - hit.m_point).sqrMagnitude < .0025f);
                 // The matched stamp is removed so one hit can credit at most one kill.
-                if (s.Owner == Player.m_localPlayer & same) { list.RemoveAt(i); return true; }
+                if (s.Owner == Player.m_localPlayer && same) { list.RemoveAt(i); return true; }
             }
             return false;
         }

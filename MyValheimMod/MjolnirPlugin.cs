@@ -382,14 +382,14 @@ namespace MyValheimMod
 
                 // The first non-null clip in the ZSFX is preferred, with the AudioSource clip as
                 // fallback. The mixer group always comes from the AudioSource when one exists.
-                ZSFX zfx = thunder.GetComponentInChildren<ZSFX>(true);
-                if (zfx != null && zfx.m_audioClips != null)
+                ZSFX sfx = thunder.GetComponentInChildren<ZSFX>(true);
+                if (sfx != null && sfx.m_audioClips != null)
                 {
-                    foreach (AudioClip zfxClip in zfx.m_audioClips)
+                    foreach (AudioClip clip in sfx.m_audioClips)
                     {
-                        if (zfxClip)
+                        if (clip)
                         {
-                            thunderClip = zfxClip;
+                            thunderClip = clip;
                             break;
                         }
                     }

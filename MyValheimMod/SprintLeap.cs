@@ -7,7 +7,7 @@ namespace MyValheimMod
     {
         public static (float x, float z) Compute(float vx, float vz, float fx, float fz, bool shift, float requested)
         {
-            float length = (float)Math.Sqrt((double)(fx * fx + fz * fz));
+            float length = (float)Math.Sqrt(fx * fx + fz * fz);
             // Requires shift and a non-zero facing; otherwise the velocity passes through
             // unchanged.
             if (!shift || length < .001f || float.IsNaN(requested) || float.IsInfinity(requested))
@@ -21,7 +21,7 @@ namespace MyValheimMod
             // Total speed is capped at 18.
             float add = Math.Max(0f, target - forward);
             float x = vx + fx * add, z = vz + fz * add;
-            float final = (float)Math.Sqrt((double)(x * x + z * z));
+            float final = (float)Math.Sqrt(x * x + z * z);
             if (final > 18f) { x *= 18f / final; z *= 18f / final; }
             return (x, z);
         }

@@ -21,7 +21,7 @@ public static class StormHud
 
     private static void Init(MjolnirPlugin m)
     {
-        if ((UnityEngine.Object)configured == (UnityEngine.Object)m) return; configured = m;
+        if (configured == m) return; configured = m;
         follow = m.Config.Bind("RoundHud", "FollowNorseDemigods", true, "Dock beside the visible DemigodAbilityBar. Reads its screen bounds only; does not modify the other mod.");
         left = m.Config.Bind("RoundHud", "DockLeft", true, "Place Mjolnir to the left of NorseDemigods. False places it to the right.");
         horizontal = m.Config.Bind("RoundHud", "HorizontalOffset", 0f, "Horizontal adjustment in screen pixels.");
@@ -73,11 +73,11 @@ public static class StormHud
         Canvas canvas = anchor.GetComponentInParent<Canvas>();
         // WorldToScreenPoint needs a null camera for overlay canvases.
         Camera camera = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-        Vector2 b1 = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
-        Vector2 b2 = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+        Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+        Vector2 topRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
         // Screen points count y upward from the bottom, and GUI y counts downward. Corners 0 and 2
         // are opposite corners, so taking min and max gives the screen rectangle.
-        r = Rect.MinMaxRect(Mathf.Min(b1.x, b2.x), Screen.height - Mathf.Max(b1.y, b2.y), Mathf.Max(b1.x, b2.x), Screen.height - Mathf.Min(b1.y, b2.y));
+        r = Rect.MinMaxRect(Mathf.Min(bottomLeft.x, topRight.x), Screen.height - Mathf.Max(bottomLeft.y, topRight.y), Mathf.Max(bottomLeft.x, topRight.x), Screen.height - Mathf.Min(bottomLeft.y, topRight.y));
         return r.width > 10f && r.height > 10f;
     }
 

@@ -279,7 +279,7 @@ namespace MyValheimMod
             if (!mod.Storm.SpendSkillCharge(Cost)) return;
             clock.Begin(Time.time, Cooldown);
             selectedTarget = target;
-            casting = true; gestureUntil = Time.time + 0.95f; castAt = Time.time + 0.35f;
+            casting = true; gestureUntil = Time.time + 0.95f; castAt = Time.time + LightningCastTiming.ReleaseDelay;
             ThorFlightPose pose = p.GetComponent<ThorFlightPose>();
             if (!pose) pose = p.gameObject.AddComponent<ThorFlightPose>();
             pose.BeginLightning();

@@ -47,11 +47,10 @@ namespace MyValheimMod {
    if(!player)return;var rig=Rigs.GetValue(player,p=>new Rig(p));
    if(!rig.Hips||!rig.Neck)return;
    var body=player.GetComponent<Rigidbody>();
-   float intended=body?body.linearVelocity.magnitude:0;
-   bool cast=false;
+   float speed=body?body.linearVelocity.magnitude:0;
    // True for 0.95 s after lightningSince. A future time gives false.
    bool finale=Time.time-lightningSince>=0&&Time.time-lightningSince<.95f;
-   float target=SupermanPoseRules.Target(intended,LaunchFlight.Propelling,cast,finale|| action);
+   float target=SupermanPoseRules.Target(speed,LaunchFlight.Propelling,false,finale|| action);
    // A catchBlend of 1 removes the pose entirely.
    target*=1-Mathf.Clamp01(catchBlend);
    rig.FlightBlend=SupermanPoseRules.Approach(rig.FlightBlend,target,Time.deltaTime);

@@ -32,10 +32,9 @@ public static class UiText
     private static void Init()
     {
         MjolnirPlugin active = MjolnirPlugin.Active;
-        // Binds again only when the active plugin instance changes. The UnityEngine.Object cast
-        // makes a destroyed plugin compare as null. Until a plugin is active, language stays null
-        // and Text returns Portuguese.
-        if (!active || (UnityEngine.Object)configured == (UnityEngine.Object)active) return;
+        // Binds again only when the active plugin instance changes. Until a plugin is active,
+        // language stays null and Text returns Portuguese.
+        if (!active || configured == active) return;
         configured = active;
         language = active.Config.Bind(
             "General",
